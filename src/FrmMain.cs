@@ -251,6 +251,32 @@ namespace Console
 			Application.Run(mainform);
 		}
 
+		private void FrmMain_Load(object sender, System.EventArgs e)
+		{
+			fullRect = Screen.PrimaryScreen.Bounds;
+			Bounds = fullRect;
+
+			fontHeight = Font.GetHeight();
+			maxline = (int)(fullRect.Height / fontHeight);
+
+			artext = new ArrayList();
+			artext.Add("");
+
+			offBmp = new Bitmap(fullRect.Width, fullRect.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			offG = Graphics.FromImage(offBmp);
+
+			op = 1.0;
+
+			// A long log opens on its newest text.
+			rewindsize = 4096;
+			if(m_sr.BaseStream.Length > rewindsize)
+			{
+				m_sr.BaseStream.Seek(-rewindsize, SeekOrigin.End);
+			}
+
+			tmrMain.Start();
+		}
+
 		void AddString(string text)
 		{
 			string sw = text.Replace("\r\n", "\n");
