@@ -70,10 +70,11 @@ namespace Console.Tests
 
 			Bitmap frame = (Bitmap)Get(form, "offBmp");
 			Assert.Equal(0, frame.GetPixel(frame.Width-1, frame.Height-1).A);
+			float fontHeight = (float)Get(form, "fontHeight");
 			bool lime = false;
 			for(int x=0; x<100 && !lime; x++)
 			{
-				for(int y=0; y<(float)Get(form, "fontHeight") && !lime; y++)
+				for(int y=0; y<fontHeight && !lime; y++)
 				{
 					Color c = frame.GetPixel(x, y);
 					lime = c.A == 255 && c.G > 200;
