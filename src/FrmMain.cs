@@ -16,7 +16,7 @@ namespace Console
 		private System.Windows.Forms.ContextMenu cMenuMain;
 		private System.Windows.Forms.MenuItem menuExit;
 		private System.Windows.Forms.OpenFileDialog oFDMain;
-		private System.Windows.Forms.MenuItem menuItem6;
+		private System.Windows.Forms.MenuItem menuSeparator;
 		private System.Windows.Forms.MenuItem menuPeriod;
 		private System.Windows.Forms.MenuItem menuP1000;
 		private System.Windows.Forms.MenuItem menuP500;
@@ -92,7 +92,7 @@ namespace Console
 			this.menuP1000 = new System.Windows.Forms.MenuItem();
 			this.menuP500 = new System.Windows.Forms.MenuItem();
 			this.menuP100 = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
+			this.menuSeparator = new System.Windows.Forms.MenuItem();
 			this.menuExit = new System.Windows.Forms.MenuItem();
 			this.oFDMain = new System.Windows.Forms.OpenFileDialog();
 			// 
@@ -114,7 +114,7 @@ namespace Console
 			this.cMenuMain.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuTrans,
 																					   this.menuPeriod,
-																					   this.menuItem6,
+																					   this.menuSeparator,
 																					   this.menuExit});
 			// 
 			// menuTrans
@@ -178,10 +178,10 @@ namespace Console
 			this.menuP100.Text = "100[ms](&3)";
 			this.menuP100.Click += new System.EventHandler(this.menuP_Click);
 			// 
-			// menuItem6
+			// menuSeparator
 			// 
-			this.menuItem6.Index = 2;
-			this.menuItem6.Text = "-";
+			this.menuSeparator.Index = 2;
+			this.menuSeparator.Text = "-";
 			// 
 			// menuExit
 			// 
