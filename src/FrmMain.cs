@@ -221,9 +221,9 @@ namespace Console
 		static void Main()
 		{
 			/////comman line
-			string[] p = System.Environment.GetCommandLineArgs();
+			string[] args = System.Environment.GetCommandLineArgs();
 			string fname;
-			if(p.Length < 2){
+			if(args.Length < 2){
 				OpenFileDialog dlg = new OpenFileDialog();
 				dlg.RestoreDirectory = true;
 				DialogResult result = dlg.ShowDialog();
@@ -233,7 +233,7 @@ namespace Console
 			}
 			else
 			{
-				fname = p[1];
+				fname = args[1];
 			}
 
 			FileStream fs;
