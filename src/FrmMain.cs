@@ -279,9 +279,7 @@ namespace Console
 
 		void AddString(string text)
 		{
-			string sw = text.Replace("\r\n", "\n");
-
-			string[] atext = sw.Split(new char[]{'\n'});
+			string[] atext = text.Replace("\r\n", "\n").Split(new char[]{'\n'});
 			
 			// artext must hold at least one line. The first fragment finishes the last, possibly
 			// partial, line instead of starting a new one.
